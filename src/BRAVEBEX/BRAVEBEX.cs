@@ -843,7 +843,7 @@ namespace BRAVEBEX
     /// Holds the connection strings shared by Database. All getters throw until Initialize has run,
     /// and a later Initialize replaces every string.
     /// </summary>
-    internal class ConnectionStrings
+    public class ConnectionStrings
     {
         public ConnectionStrings()
         {
@@ -860,12 +860,12 @@ namespace BRAVEBEX
 
         public static int ConnectionTimeout = 45;
 
-        internal static void Initialize(string server_)
+        public static void Initialize(string server_)
         {
             Initialize(server_, false);
         }
 
-        internal static void Initialize(string server_, bool enablePooling)
+        public static void Initialize(string server_, bool enablePooling)
         {
             server = server_;
             // All strings except masterIntegrated use integrated security, the given timeout and,
