@@ -46,13 +46,13 @@ namespace BackEnd.Tests
         }
 
         /// <summary>The product's database with its settings, language strings and events.</summary>
-        public void Cww(string version)
+        public void Cww(string version, string database = "TalriraDBCWW")
         {
-            Sql("master", "CREATE DATABASE [TalriraDBCWW]");
-            Sql("TalriraDBCWW", "CREATE TABLE globalSettings(gs_name nvarchar(100), gs_value nvarchar(400), gs_type nvarchar(20), gs_restorable int)");
-            Sql("TalriraDBCWW", "INSERT INTO globalSettings VALUES ('gs_version', '" + version + "', 'String', 0)");
-            Sql("TalriraDBCWW", "CREATE TABLE [event](e_eventName nvarchar(50), e_interval int)");
-            Sql("TalriraDBCWW", "INSERT INTO [event] VALUES ('PostInstall', 60)");
+            Sql("master", "CREATE DATABASE [" + database + "]");
+            Sql(database, "CREATE TABLE globalSettings(gs_name nvarchar(100), gs_value nvarchar(400), gs_type nvarchar(20), gs_restorable int)");
+            Sql(database, "INSERT INTO globalSettings VALUES ('gs_version', '" + version + "', 'String', 0)");
+            Sql(database, "CREATE TABLE [event](e_eventName nvarchar(50), e_interval int)");
+            Sql(database, "INSERT INTO [event] VALUES ('PostInstall', 60)");
         }
 
         public void Dispose()

@@ -2,6 +2,7 @@ using System;
 using System.Data.SqlClient;
 using System.IO;
 using BRAVEBEX;
+using Microsoft.Win32;
 using Xunit;
 
 namespace BackEnd.Tests
@@ -95,6 +96,56 @@ GO
             Assert.True(upgrade.ExecuteSQLCommand(server.Integrated("master"), "CREATE DATABASE [Made]", out error));
             Assert.False(upgrade.ExecuteSQLCommand(server.Integrated("master"), "CREATE DATABASE [Made]", out error));
             Assert.Contains("'Made' already exists", error);
+        }
+    
+        static string Packages { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "packages"); } }
+
+        [Fact]
+        public void UpgradeRunsEveryScriptAndSwitchesEncryptionBackOn()
+        {
+            server.Cww("3.6.0");
+            server.Sql("master", "CREATE DATABASE [TalriraDBDiscovery]");
+            server.Sql("TalriraDBCWW", "CREATE TABLE [language](l_enumName nvarchar(100), l_text nvarchar(400))");
+            server.Sql("TalriraDBCWW", "INSERT INTO [language] VALUES ('SDE_CUSTPROP_1', 'Asset tag')");
+            server.Sql("TalriraDBCWW", "INSERT INTO [language] VALUES ('SDE_TITLE', 'Printers')");
+            Registry.LocalMachine.CreateSubKey(UpgradeDatabase.REGKEY_BASE).SetValue("Encryption_Enabled", 1);
+            try
+            {
+                UpgradeDatabase.CreateDSNRegistryKey("cww", "discovery");
+                Assert.True(UpgradeDatabase.UpgradeCWWDatabases(Packages, "en-US", "4.0.0"));
+                Assert.Equal("1", Registry.LocalMachine.OpenSubKey(UpgradeDatabase.REGKEY_BASE).GetValue("Encryption_Enabled").ToString());
+            }
+            finally
+            {
+                UpgradeDatabase.disabledEncryption = false;
+                Registry.LocalMachine.DeleteSubKeyTree(UpgradeDatabase.REGKEY_BASE);
+            }
+            Assert.True(Database.TableExists(server.Integrated("TalriraDBDiscovery"), "discoveryRanges"));
+            Assert.True(Database.TableExists(server.Integrated("TalriraDBCWW"), "siteSettings"));
+            Assert.Equal("Asset tag|Devices|Upgraded",
+                server.Sql("TalriraDBCWW", "SELECT group_concat(l_text, '|') FROM [language]"));
+            string error;
+            Assert.True(new UpgradeDatabase().SetAppVersion("4.0.0", server.Server, "sa", StandIn.SaPassword, "TalriraDBCWW", out error));
+        }
+
+        [Fact]
+        public void PreUpgradeRefusalStopsTheUpgradeBeforeAnyScript()
+        {
+            server.Cww("3.6.0");
+            Assert.Contains("No language ID", Assert.Throws<ApplicationException>(() => UpgradeDatabase.UpgradeCWWDatabases(Packages, "", "4.0.0")).Message);
+            Assert.False(Database.TableExists(server.Integrated("TalriraDBCWW"), "siteSettings"));
+        }
+
+        [Fact]
+        public void GroupFilterExpressionsAreRegeneratedFromTheValues()
+        {
+            server.Cww("3.6.0");
+            UpgradeDatabase.ExecuteSqlScript(Path.Combine(Packages, "BraveBexDelta.sql"), "TalriraDBCWW", "4.0.0");
+            server.Sql("TalriraDBCWW", "INSERT INTO groupFilterValues VALUES ('model', 'Phaser 8560')");
+            server.Sql("TalriraDBCWW", "INSERT INTO groupFilterExpressions VALUES ('model', 'gone', 'stale')");
+            Database.CallCWWLibUpdateGroupFilterExpressionTable(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin") + Path.DirectorySeparatorChar, "en-US");
+            Assert.Equal("p_model = 'Phaser 6180'|p_model = 'Phaser 8560'",
+                server.Sql("TalriraDBCWW", "SELECT group_concat(gfe_expression, '|') FROM groupFilterExpressions"));
         }
     }
 }
