@@ -97,7 +97,7 @@ GO
             Assert.False(upgrade.ExecuteSQLCommand(server.Integrated("master"), "CREATE DATABASE [Made]", out error));
             Assert.Contains("'Made' already exists", error);
         }
-    
+
         static string Packages { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "packages"); } }
 
         [Fact]

@@ -194,7 +194,6 @@ namespace SqlServer
                 {
                     if (type == 0x01) Batch(data);
                     else if (type == 0x03) Rpc(data);
-                    else if (type == 0x06) { Done(0xFD, 0x0020, 0, 0); Send(); }
                 }
             }
             catch (IOException) { }
@@ -396,16 +395,15 @@ namespace SqlServer
         {
             int headers = BitConverter.ToInt32(d, 0);
             string sql = Encoding.Unicode.GetString(d, headers, d.Length - headers);
-            byte final = 0xFD;
             try
             {
                 RunBatch(sql, new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase), 0xFD);
-                Done(final, 0, 0, 0);
+                Done(0xFD, 0, 0, 0);
             }
             catch (SqlError e)
             {
                 Error(e);
-                Done(final, 0x0002, 0, 0);
+                Done(0xFD, 0x0002, 0, 0);
             }
             Send();
         }
@@ -468,17 +466,16 @@ namespace SqlServer
             Send();
         }
 
-        /// <summary>Writes a result set: text as NVARCHAR, whole numbers as INT, others as FLOAT.</summary>
+        /// <summary>Writes a result set: whole numbers as INT (BIGINT past its range), the rest as NVARCHAR.</summary>
         void Result(string[] names, List<object[]> rows, byte doneToken)
         {
-            var types = new byte[names.Length];
+            var sizes = new int[names.Length];
             for (int c = 0; c < names.Length; c++)
             {
-                types[c] = 0x26;
+                sizes[c] = 4;
                 foreach (object[] row in rows)
-                    if (row[c] is string || row[c] is byte[]) types[c] = 0xE7;
-                    else if (row[c] is double && types[c] != 0xE7) types[c] = 0x6D;
-                    else if (row[c] is long && ((long)row[c] > int.MaxValue || (long)row[c] < int.MinValue) && types[c] == 0x26) types[c] = 0x7F;
+                    if (row[c] is string) sizes[c] = 0;
+                    else if (row[c] != null && sizes[c] == 4 && ((long)row[c] > int.MaxValue || (long)row[c] < int.MinValue)) sizes[c] = 8;
             }
             Put(0x81);
             PutShort(names.Length);
@@ -486,8 +483,8 @@ namespace SqlServer
             {
                 PutInt(0);
                 PutShort(1);
-                if (types[c] == 0xE7) { Put(0xE7); PutShort(8000); Put(Collation); }
-                else Put(types[c] == 0x6D ? (byte)0x6D : (byte)0x26, types[c] == 0x26 ? (byte)4 : (byte)8);
+                if (sizes[c] == 0) { Put(0xE7); PutShort(8000); Put(Collation); }
+                else Put(0x26, (byte)sizes[c]);
                 PutBString(names[c]);
             }
             foreach (object[] row in rows)
@@ -496,30 +493,29 @@ namespace SqlServer
                 for (int c = 0; c < names.Length; c++)
                 {
                     object v = row[c];
-                    if (types[c] == 0xE7)
+                    if (sizes[c] == 0)
                     {
                         if (v == null) { PutShort(0xFFFF); continue; }
-                        byte[] text = Encoding.Unicode.GetBytes(v is byte[] ? Encoding.UTF8.GetString((byte[])v) : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture));
+                        byte[] text = Encoding.Unicode.GetBytes(Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture));
                         PutShort(text.Length);
                         Put(text);
                     }
                     else if (v == null) Put(0);
-                    else if (types[c] == 0x6D) { Put(8); Put(BitConverter.GetBytes(Convert.ToDouble(v))); }
-                    else if (types[c] == 0x26) { Put(4); PutInt(Convert.ToInt32(v)); }
-                    else { Put(8); PutLong(Convert.ToInt64(v)); }
+                    else if (sizes[c] == 4) { Put(4); PutInt((int)(long)v); }
+                    else { Put(8); PutLong((long)v); }
                 }
             }
             Done(doneToken, 0x0011, 0xC1, rows.Count);
         }
     }
 
-    /// <summary>A parameter of an RPC request, with its TYPE_INFO kept to send an OUTPUT value back.</summary>
+    /// <summary>A parameter of an RPC request (NVARCHAR or INT), with its TYPE_INFO kept to send an
+    /// OUTPUT value back.</summary>
     public class RpcParameter
     {
         public string Name;
         public bool Output;
         public object Value;
-        byte type;
         byte[] typeInfo;
 
         public static RpcParameter Read(byte[] d, ref int p)
@@ -529,32 +525,25 @@ namespace SqlServer
             r.Name = Encoding.Unicode.GetString(d, p, nameLength * 2);
             p += nameLength * 2;
             r.Output = (d[p++] & 1) != 0;
-            r.type = d[p];
-            int start = p++;
-            switch (r.type)
+            int length;
+            if (d[p] == 0xE7)
             {
-                case 0xE7: case 0xEF: case 0xA7: case 0xAF: case 0xA5: case 0xAD:
-                    int max = BitConverter.ToUInt16(d, p);
-                    p += r.type == 0xA5 || r.type == 0xAD ? 2 : 7;
-                    r.typeInfo = Slice(d, start, p - start);
-                    byte[] raw = max == 0xFFFF ? ReadPlp(d, ref p) : ReadShortLength(d, ref p);
-                    if (raw == null) r.Value = null;
-                    else if (r.type == 0xE7 || r.type == 0xEF) r.Value = Encoding.Unicode.GetString(raw);
-                    else if (r.type == 0xA7 || r.type == 0xAF) r.Value = Encoding.GetEncoding(1252).GetString(raw);
-                    else r.Value = raw;
-                    break;
-                case 0x26: case 0x68: case 0x6D:
-                    p++;
-                    r.typeInfo = Slice(d, start, 2);
-                    int length = d[p++];
-                    if (length == 0) r.Value = null;
-                    else if (r.type == 0x6D) r.Value = length == 8 ? BitConverter.ToDouble(d, p) : BitConverter.ToSingle(d, p);
-                    else r.Value = length == 8 ? BitConverter.ToInt64(d, p) : length == 4 ? BitConverter.ToInt32(d, p) : length == 2 ? BitConverter.ToInt16(d, p) : (long)d[p];
-                    p += length;
-                    break;
-                default:
-                    throw new SqlError(8009, "The parameter type 0x" + r.type.ToString("X2") + " is not served by this stand-in.");
+                r.typeInfo = Slice(d, p, 8);
+                length = BitConverter.ToUInt16(d, p + 8);
+                p += 10;
+                r.Value = length == 0xFFFF ? null : Encoding.Unicode.GetString(d, p, length);
+                if (length == 0xFFFF) length = 0;
             }
+            else if (d[p] == 0x26)
+            {
+                r.typeInfo = Slice(d, p, 2);
+                length = d[p + 2];
+                p += 3;
+                r.Value = length == 0 ? null : length == 8 ? BitConverter.ToInt64(d, p) : (object)BitConverter.ToInt32(d, p);
+            }
+            else
+                throw new SqlError(8009, "The parameter type 0x" + d[p].ToString("X2") + " is not served by this stand-in.");
+            p += length;
             return r;
         }
 
@@ -565,62 +554,21 @@ namespace SqlServer
             return b;
         }
 
-        static byte[] ReadShortLength(byte[] d, ref int p)
-        {
-            int length = BitConverter.ToUInt16(d, p);
-            p += 2;
-            if (length == 0xFFFF) return null;
-            p += length;
-            return Slice(d, p - length, length);
-        }
-
-        static byte[] ReadPlp(byte[] d, ref int p)
-        {
-            ulong total = BitConverter.ToUInt64(d, p);
-            p += 8;
-            if (total == ulong.MaxValue) return null;
-            var value = new MemoryStream();
-            for (int chunk; (chunk = BitConverter.ToInt32(d, p)) != 0; p += chunk)
-            {
-                p += 4;
-                value.Write(d, p, chunk);
-            }
-            p += 4;
-            return value.ToArray();
-        }
-
         /// <summary>USERTYPE, FLAGS, TYPE_INFO and the value, as RETURNVALUE carries them.</summary>
         public void WriteValue(Stream s, object value)
         {
             s.Write(new byte[6], 0, 6);
             s.Write(typeInfo, 0, typeInfo.Length);
             byte[] bytes;
-            if (type == 0x26 || type == 0x68 || type == 0x6D)
+            if (typeInfo[0] == 0x26)
             {
-                if (value == null) { s.WriteByte(0); return; }
-                int size = typeInfo[1];
-                bytes = type == 0x6D ? (size == 8 ? BitConverter.GetBytes(Convert.ToDouble(value)) : BitConverter.GetBytes(Convert.ToSingle(value)))
-                    : size == 8 ? BitConverter.GetBytes(Convert.ToInt64(value)) : size == 4 ? BitConverter.GetBytes(Convert.ToInt32(value))
-                    : size == 2 ? BitConverter.GetBytes(Convert.ToInt16(value)) : new[] { Convert.ToByte(value) };
+                bytes = value == null ? new byte[0] : typeInfo[1] == 8 ? BitConverter.GetBytes(Convert.ToInt64(value)) : BitConverter.GetBytes(Convert.ToInt32(value));
                 s.WriteByte((byte)bytes.Length);
             }
             else
             {
-                bytes = value == null ? null : value is byte[] ? (byte[])value
-                    : (type == 0xE7 || type == 0xEF ? Encoding.Unicode : Encoding.GetEncoding(1252)).GetBytes(Convert.ToString(value));
-                if (BitConverter.ToUInt16(typeInfo, 1) == 0xFFFF)
-                {
-                    s.Write(BitConverter.GetBytes(bytes == null ? ulong.MaxValue : (ulong)bytes.Length), 0, 8);
-                    if (bytes == null) return;
-                    s.Write(BitConverter.GetBytes(bytes.Length), 0, 4);
-                    s.Write(bytes, 0, bytes.Length);
-                    bytes = new byte[4];
-                }
-                else
-                {
-                    s.Write(BitConverter.GetBytes((ushort)(bytes == null ? 0xFFFF : bytes.Length)), 0, 2);
-                    if (bytes == null) return;
-                }
+                bytes = value == null ? new byte[0] : Encoding.Unicode.GetBytes(Convert.ToString(value));
+                s.Write(BitConverter.GetBytes((ushort)(value == null ? 0xFFFF : bytes.Length)), 0, 2);
             }
             s.Write(bytes, 0, bytes.Length);
         }

@@ -133,7 +133,6 @@ namespace SqlServer
             if (k.Is("BEGIN"))
             {
                 i++;
-                if (i < t.Count && (t[i].Is("TRAN") || t[i].Is("TRANSACTION"))) { i++; return null; }
                 var block = new Stmt { Kind = "block", Body = new List<Stmt>() };
                 while (i < t.Count && !t[i].Is("END"))
                 {
@@ -183,8 +182,7 @@ namespace SqlServer
                 Tok x = t[i];
                 if (depth == 0 && cases == 0 && AtStart(i) && !(lead == "EXEC" && list.Count == 0))
                 {
-                    Tok prev = list.Count > 0 ? list[list.Count - 1] : null;
-                    bool part = x.Is("SELECT") && (lead == "INSERT" || lead == "CREATE" || prev != null && (prev.Is("UNION") || prev.Is("ALL") || prev.Is("EXCEPT") || prev.Is("INTERSECT")))
+                    bool part = x.Is("SELECT") && (lead == "INSERT" || lead == "CREATE")
                         || x.Is("SET") && (lead == "UPDATE" || lead == "ALTER") && !setSeen;
                     if (!part) break;
                     setSeen |= x.Is("SET");
@@ -361,12 +359,7 @@ namespace SqlServer
                     for (int c = 0; c < row.Length; c++)
                     {
                         object v = r.GetValue(c);
-                        if (v is DBNull) v = null;
-                        else if (v is int || v is short || v is byte || v is bool) v = Convert.ToInt64(v);
-                        else if (v is float || v is decimal) v = Convert.ToDouble(v);
-                        else if (v is DateTime) v = ((DateTime)v).ToString("yyyy-MM-dd HH:mm:ss.fff", Invariant);
-                        else if (!(v is long || v is double || v is string || v is byte[])) v = Convert.ToString(v, Invariant);
-                        row[c] = v;
+                        row[c] = v is DBNull ? null : v is long || v is int || v is short || v is byte || v is bool ? Convert.ToInt64(v) : (object)Convert.ToString(v, Invariant);
                     }
                     rows.Add(row);
                 }
