@@ -227,7 +227,7 @@ namespace SqlServer
                     Done(done, 0x01, 0, 0);
                     return;
                 case "exec":
-                    Exec(s.Toks, vars, done);
+                    Exec(s.Toks, vars);
                     return;
             }
             List<Tok> toks = s.Toks;
@@ -455,7 +455,7 @@ namespace SqlServer
         }
 
         /// <summary>EXEC name arg, arg … (the arguments are expressions, or @param = expression).</summary>
-        void Exec(List<Tok> toks, Dictionary<string, object> vars, byte done)
+        void Exec(List<Tok> toks, Dictionary<string, object> vars)
         {
             string name = toks[0].Text;
             int j = 1;
@@ -486,7 +486,7 @@ namespace SqlServer
             Call(name, args, 0xFF);
         }
 
-        object Login(string name)
+        object FindLogin(string name)
         {
             return server.Catalog("SELECT name FROM sysxlogins WHERE name = @p0", name);
         }
@@ -500,11 +500,11 @@ namespace SqlServer
             switch (name.ToLowerInvariant())
             {
                 case "sp_addlogin":
-                    if (Login(a[0]) != null) throw new SqlError(15025, "The server principal '" + a[0] + "' already exists.");
+                    if (FindLogin(a[0]) != null) throw new SqlError(15025, "The server principal '" + a[0] + "' already exists.");
                     server.Catalog("INSERT INTO sysxlogins VALUES (@p0, @p1)", a[0], a[1] ?? "");
                     return null;
                 case "sp_password":
-                    if (Login(a[2]) == null) throw new SqlError(15151, "Cannot alter the login '" + a[2] + "', because it does not exist or you do not have permission.");
+                    if (FindLogin(a[2]) == null) throw new SqlError(15151, "Cannot alter the login '" + a[2] + "', because it does not exist or you do not have permission.");
                     server.Catalog("UPDATE sysxlogins SET password = @p0 WHERE name = @p1", a[1] ?? "", a[2]);
                     return null;
                 case "sp_dropuser":
@@ -512,7 +512,7 @@ namespace SqlServer
                         throw new SqlError(15008, "User '" + a[0] + "' does not exist in the current database.");
                     return null;
                 case "sp_changedbowner":
-                    if (Login(a[0]) == null) throw new SqlError(15151, "Cannot find the principal '" + a[0] + "', because it does not exist or you do not have permission.");
+                    if (FindLogin(a[0]) == null) throw new SqlError(15151, "Cannot find the principal '" + a[0] + "', because it does not exist or you do not have permission.");
                     if (Local("SELECT name FROM sysusers WHERE name = @p0", a[0]) != null)
                         throw new SqlError(15110, "The proposed new database owner is already a user or aliased in the database.");
                     server.Catalog("UPDATE sysdatabases SET owner = @p0 WHERE name = @p1", a[0], Database);
