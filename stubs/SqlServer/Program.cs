@@ -46,6 +46,8 @@ namespace SqlServer
     public class Server
     {
         public readonly string DataFolder, Version;
+        /// <summary>Major, minor and build of Version.</summary>
+        public readonly int[] VersionParts = new int[3];
         public readonly object Gate = new object();
         readonly List<Session> sessions = new List<Session>();
         readonly Dictionary<string, Session> singleUser = new Dictionary<string, Session>(StringComparer.OrdinalIgnoreCase);
@@ -54,6 +56,8 @@ namespace SqlServer
         {
             DataFolder = dataFolder;
             Version = version;
+            string[] parts = version.Split('.');
+            for (int i = 0; i < parts.Length && i < 3; i++) VersionParts[i] = int.Parse(parts[i]);
             Directory.CreateDirectory(dataFolder);
             Functions.Register();
             string master = Path.Combine(dataFolder, "master.mdf");
@@ -82,17 +86,24 @@ namespace SqlServer
             return conn;
         }
 
-        /// <summary>Runs SQL on master's catalog with @p0, @p1 … bound; returns the first value.</summary>
+        /// <summary>Runs SQL with @p0, @p1 … bound; returns the first value, null for NULL.</summary>
+        public static object Scalar(SqliteConnection conn, string sql, params object[] values)
+        {
+            using (var cmd = new SqliteCommand(sql, conn))
+            {
+                for (int i = 0; i < values.Length; i++)
+                    cmd.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
+                object v = cmd.ExecuteScalar();
+                return v is DBNull ? null : v;
+            }
+        }
+
+        /// <summary>Runs SQL on master's catalog, as Scalar does.</summary>
         public object Catalog(string sql, params object[] values)
         {
             lock (Gate)
                 using (var conn = Open(Path.Combine(DataFolder, "master.mdf")))
-                using (var cmd = new SqliteCommand(sql, conn))
-                {
-                    for (int i = 0; i < values.Length; i++)
-                        cmd.Parameters.AddWithValue("@p" + i, values[i]);
-                    return cmd.ExecuteScalar();
-                }
+                    return Scalar(conn, sql, values);
         }
 
         public string FileOf(string database)
@@ -271,11 +282,10 @@ namespace SqlServer
 
         void SendPrelogin()
         {
-            string[] v = server.Version.Split('.');
-            int build = v.Length > 2 ? int.Parse(v[2]) : 0;
+            int[] v = server.VersionParts;
             // VERSION, ENCRYPTION = not supported, INSTOPT, MARS; then their data.
             Put(0x00, 0, 21, 0, 6, 0x01, 0, 27, 0, 1, 0x02, 0, 28, 0, 1, 0x04, 0, 29, 0, 1, 0xFF);
-            Put((byte)int.Parse(v[0]), (byte)(v.Length > 1 ? int.Parse(v[1]) : 0), (byte)(build >> 8), (byte)build, 0, 0);
+            Put((byte)v[0], (byte)v[1], (byte)(v[2] >> 8), (byte)v[2], 0, 0);
             Put(0x02, 0x00, 0x00);
             Send();
         }
@@ -333,13 +343,12 @@ namespace SqlServer
             Put(7, 5);
             Put(Collation);
             Put(0);
-            string[] v = server.Version.Split('.');
-            int build = v.Length > 2 ? int.Parse(v[2]) : 0;
+            int[] v = server.VersionParts;
             Put(0xAD);
             PutShort(1 + 4 + 1 + 2 * 10 + 4);
             Put(1, 0x74, 0, 0, 4);
             PutBString("SQL Server");
-            Put((byte)int.Parse(v[0]), (byte)(v.Length > 1 ? int.Parse(v[1]) : 0), (byte)(build >> 8), (byte)build);
+            Put((byte)v[0], (byte)v[1], (byte)(v[2] >> 8), (byte)v[2]);
             string size = packetSize.ToString();
             Put(0xE3);
             PutShort(3 + 4 * size.Length);

@@ -524,9 +524,8 @@ namespace SqlServer
                     return null;
                 case "xp_msver":
                     var rows = new List<object[]>();
-                    string[] v = server.Version.Split('.');
                     if (a[0] == null || a[0].Equals("ProductVersion", StringComparison.OrdinalIgnoreCase))
-                        rows.Add(new object[] { 2L, "ProductVersion", long.Parse(v[0]) * 65536 + (v.Length > 1 ? long.Parse(v[1]) : 0), server.Version });
+                        rows.Add(new object[] { 2L, "ProductVersion", server.VersionParts[0] * 65536L + server.VersionParts[1], server.Version });
                     Result(new[] { "Index", "Name", "Internal_Value", "Character_Value" }, rows, done);
                     return null;
             }
@@ -566,15 +565,10 @@ namespace SqlServer
             return result;
         }
 
-        /// <summary>Runs SQL on the session's own database with @p0, @p1 … bound; the first value.</summary>
+        /// <summary>Runs SQL on the session's own database, as Server.Scalar does.</summary>
         object Local(string sql, params object[] values)
         {
-            using (var cmd = new SqliteCommand(sql, conn))
-            {
-                for (int k = 0; k < values.Length; k++) cmd.Parameters.AddWithValue("@p" + k, values[k] ?? (object)DBNull.Value);
-                object v = cmd.ExecuteScalar();
-                return v is DBNull ? null : v;
-            }
+            return Server.Scalar(conn, sql, values);
         }
 
         void CreateProcedure(string text)
@@ -643,15 +637,6 @@ namespace SqlServer
             SqliteFunction.RegisterFunction(typeof(Like));
         }
 
-        internal static object Scalar(string sql, object value)
-        {
-            using (var cmd = new SqliteCommand(sql, Connection))
-            {
-                cmd.Parameters.AddWithValue("@v", value);
-                return cmd.ExecuteScalar();
-            }
-        }
-
         /// <summary>object_id('[dbo].[name]'): the object's id in the session's database.</summary>
         [SqliteFunction(Name = "object_id", Arguments = 1, FuncType = FunctionType.Scalar)]
         public class ObjectId : SqliteFunction
@@ -660,7 +645,7 @@ namespace SqlServer
             {
                 if (args[0] is DBNull) return null;
                 List<Tok> parts = Tok.Read(Convert.ToString(args[0]));
-                return Scalar("SELECT rowid FROM sqlite_master WHERE name = @v COLLATE NOCASE", parts[parts.Count - 1].Text);
+                return Server.Scalar(Connection, "SELECT rowid FROM sqlite_master WHERE name = @p0 COLLATE NOCASE", parts[parts.Count - 1].Text);
             }
         }
 
@@ -671,7 +656,7 @@ namespace SqlServer
             public override object Invoke(object[] args)
             {
                 if (!"IsUserTable".Equals(Convert.ToString(args[1]), StringComparison.OrdinalIgnoreCase)) return null;
-                return Scalar("SELECT type = 'table' AND name NOT IN ('sysusers', 'sysprocedures') FROM sqlite_master WHERE rowid = @v", args[0]);
+                return Server.Scalar(Connection, "SELECT type = 'table' AND name NOT IN ('sysusers', 'sysprocedures') FROM sqlite_master WHERE rowid = @p0", args[0]);
             }
         }
 
