@@ -106,9 +106,12 @@ namespace BackEnd.Tests
             File.WriteAllText(Path.Combine(server.Data, "Broken.mdf"), new string('x', 4096));
             Assert.Throws<ApplicationException>(() => Database.AttachDetachedDatabase("Broken"));
             Assert.False(Database.AttachDetachedDatabase("Absent"));
-
-            // Remote: only a refused access stops setup.
             ConnectionStrings.Initialize("localhost," + server.Port);
+            Assert.Throws<ApplicationException>(() => Database.AttachDetachedDatabase("Broken"));
+
+            // Remote (a name that is neither this machine's nor a local one): only a refused
+            // access stops setup.
+            ConnectionStrings.Initialize("tcp:127.0.0.1," + server.Port);
             Directory.CreateDirectory(Path.Combine(server.Data, "Locked.mdf"));
             Assert.Contains("Access is denied", Assert.Throws<ApplicationException>(() => Database.AttachDetachedDatabase("Locked")).Message);
             Assert.False(Database.AttachDetachedDatabase("Broken"));

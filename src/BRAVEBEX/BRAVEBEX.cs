@@ -217,7 +217,7 @@ namespace BRAVEBEX
                 if (str.Contains(","))
                     str = str.Substring(0, str.IndexOf(","));
 
-            if (str == "(local)")
+            if (str == "(local)" || str == "localhost")
             {
                 return true;
             }

@@ -238,6 +238,10 @@ namespace BRAVEBEX
 				error = OverallExp.Message;
 				return -1;
 			}
+			finally
+			{
+				sqlConn.Close();
+			}
 		}		
 
 		public static bool ExecuteSqlScript(string sqlScript, string databaseName, string appVersion)
@@ -732,12 +736,14 @@ namespace BRAVEBEX
 			error = "";
 			try
 			{
-				SqlConnection sqlConn = new SqlConnection(connstr);
-				sqlConn.Open();
+				using (SqlConnection sqlConn = new SqlConnection(connstr))
+				{
+					sqlConn.Open();
 
-				SqlCommand cmd = new SqlCommand(command, sqlConn);
-				cmd.CommandTimeout = 900;
-				cmd.ExecuteNonQuery();
+					SqlCommand cmd = new SqlCommand(command, sqlConn);
+					cmd.CommandTimeout = 900;
+					cmd.ExecuteNonQuery();
+				}
 			}
 			catch (SqlException err)
 			{
