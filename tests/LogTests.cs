@@ -59,6 +59,8 @@ namespace BackEnd.Tests
                 Log.CloseStream();
                 Log.Output("after reopening");
                 Assert.Contains("after reopening", LogText());
+                Log.CloseStream();
+                Log.Close();
             }
             finally
             {

@@ -26,7 +26,7 @@ namespace RENTETIA
 
 		public static int QueueSize = 1000;
 		private static bool queueEnabled=false;
-		private static Queue mQueue;
+		private static Queue mQueue = new Queue();
 
 		public static void AddHTMLHeader(string pvContent)
 		{
@@ -59,27 +59,29 @@ namespace RENTETIA
 				{
 					// When Filename has already been set, the registry is not read and LogEnabled
 					// keeps its current value.
-					RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Obrefen\\InstallerLogging") ;  //  1 - Open Key
-					string StrValue = rk.GetValue("LogEnabled").ToString();
-					if (StrValue.ToLower().Equals("yes"))
+					using (RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Obrefen\\InstallerLogging"))  //  1 - Open Key
 					{
-						LogEnabled = true;
-						try
+						string StrValue = rk.GetValue("LogEnabled").ToString();
+						if (StrValue.ToLower().Equals("yes"))
 						{
-							FilenameFromRegistry = rk.GetValue("LogFileName").ToString();
+							LogEnabled = true;
+							try
+							{
+								FilenameFromRegistry = rk.GetValue("LogFileName").ToString();
+							}
+							catch
+							{
+								// If LogFileName is missing, the log goes to the root of C: and is
+								// named after the assembly, for example "C:\\Setup.log" for an
+								// assembly named Setup.
+								FilenameFromRegistry = "C:\\"+Assembly.GetExecutingAssembly().GetName().Name+".log";
+							}
+							Filename = FilenameFromRegistry;
 						}
-						catch
+						else
 						{
-							// If LogFileName is missing, the log goes to the root of C: and is
-							// named after the assembly, for example "C:\\Setup.log" for an
-							// assembly named Setup.
-							FilenameFromRegistry = "C:\\"+Assembly.GetExecutingAssembly().GetName().Name+".log";
+							LogEnabled = false;
 						}
-						Filename = FilenameFromRegistry;
-					}
-					else
-					{
-						LogEnabled = false;
 					}
 				}
 			}
@@ -150,7 +152,7 @@ namespace RENTETIA
 		/// </summary>
 		public static void Close()
 		{
-			if(!LogEnabled)return;
+			if(!LogEnabled || SWLogFile == null)return;
 			SWLogFile.WriteLine("<H3>End Log</H3>");
 			SWLogFile.Close();
 		}
@@ -215,7 +217,7 @@ namespace RENTETIA
 			{
 				outputCache(arr[i]);
 			}
-			if(LogEnabled)SWLogFile.Flush();
+			if(LogEnabled && SWLogFile != null)SWLogFile.Flush();
 			mQueue.Clear();
 			queueEnabled = pvOldQueue;
 		}

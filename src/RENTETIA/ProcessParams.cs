@@ -165,17 +165,24 @@ namespace RENTETIA
 
                 // A missing key throws a null reference here, which the outer catch turns into a
                 // null return.
-                string val = (string)Registry.LocalMachine.OpenSubKey(f).GetValue(pvName);
+                string val;
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(f))
+                    val = (string)rk.GetValue(pvName);
 
                 if (pvDelete)
                 {
                     // Byebye string value (Keep SubKey)
                     try
                     {
-                        Registry.LocalMachine.OpenSubKey(f, true).DeleteValue(pvName);
+                        bool empty;
+                        using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(f, true))
+                        {
+                            rk.DeleteValue(pvName);
 
-                        // See if the key now has +0 named values.  If 0, lets nuke the key.
-                        if (Registry.LocalMachine.OpenSubKey(f, true).GetValueNames().Length == 0)
+                            // See if the key now has +0 named values.  If 0, lets nuke the key.
+                            empty = rk.GetValueNames().Length == 0;
+                        }
+                        if (empty)
                         {
                             Registry.LocalMachine.DeleteSubKey(f);
                         }
@@ -187,10 +194,15 @@ namespace RENTETIA
                     {
                         if (f.ToLower().StartsWith(@"SOFTWARE\Obrefen\InstallRuntimeParams".ToLower()))
                         {
-                            if (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Obrefen\InstallRuntimeParams", true).GetSubKeyNames().Length == 0)
+                            string[] SubKeys, NVs;
+                            using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Obrefen\InstallRuntimeParams", true))
+                            {
+                                SubKeys = rk.GetSubKeyNames();
+                                NVs = rk.GetValueNames();
+                            }
+                            if (SubKeys.Length == 0)
                             {
                                 // Ok..There are no more installer params left.  If there are only PP installer registry entries in here then we should just delete all of this.
-                                string[] NVs = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Obrefen\InstallRuntimeParams", true).GetValueNames();
 
                                 // Exactly two values, the version and process id markers written
                                 // by WriteString, mean no step's parameters are left. Then the
@@ -223,8 +235,11 @@ namespace RENTETIA
         {
             XmlSerializer serializer = new XmlSerializer(ClassObj.GetType());
             StringWriter st = new StringWriter();
-            serializer.Serialize(st, ClassObj);
-            return st.ToString();
+            // The XML is written on one line, and line breaks inside values as character
+            // references, so WriteString's stripping of line breaks leaves the values whole.
+            using (XmlWriter w = XmlWriter.Create(st, new XmlWriterSettings { NewLineHandling = NewLineHandling.Entitize }))
+                serializer.Serialize(w, ClassObj);
+            return st.ToString().Replace("\n", "&#xA;");
         }
 
         /// <summary>
@@ -278,7 +293,8 @@ namespace RENTETIA
             }
 
             // Line breaks are stripped so the XML is stored as a single line.
-            Registry.LocalMachine.CreateSubKey(f).SetValue(ID, pvValue.Replace("\n","").Replace("\r",""));
+            using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(f))
+                rk.SetValue(ID, pvValue.Replace("\n","").Replace("\r",""));
 
             try
             {
@@ -286,8 +302,11 @@ namespace RENTETIA
                 // cleanup relies on them.
                 if (f.ToLower().StartsWith(@"SOFTWARE\Obrefen\InstallRuntimeParams\".ToLower()))
                 {
-                    Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Obrefen\InstallRuntimeParams").SetValue("ProcessParamsVersion", PP_VERSION);
-                    Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Obrefen\InstallRuntimeParams").SetValue("ProcessParamsProcessID", System.Diagnostics.Process.GetCurrentProcess().Id.ToString());
+                    using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Obrefen\InstallRuntimeParams"))
+                    {
+                        rk.SetValue("ProcessParamsVersion", PP_VERSION);
+                        rk.SetValue("ProcessParamsProcessID", System.Diagnostics.Process.GetCurrentProcess().Id.ToString());
+                    }
                 }
             }
             catch { }
@@ -308,13 +327,13 @@ namespace RENTETIA
         {
             string use_this = pvLocation;
 
-            // Only a path given without the InstallRuntimeParams prefix gets it added and is
-            // deleted. A path that already has the prefix is left untouched.
+            // A path given without the InstallRuntimeParams prefix gets it added; either way the
+            // key is deleted.
             if (!pvLocation.ToLower().StartsWith(@"SOFTWARE\Obrefen\InstallRuntimeParams".ToLower()))
             {
                 use_this = @"SOFTWARE\Obrefen\InstallRuntimeParams\" + pvLocation;
-                Registry.LocalMachine.DeleteSubKey(use_this, false);
             }
+            Registry.LocalMachine.DeleteSubKey(use_this, false);
         }
 
         #endregion
