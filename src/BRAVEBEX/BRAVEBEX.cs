@@ -258,8 +258,8 @@ namespace BRAVEBEX
 
             // The name is matched exactly against sysdatabases; a null name is sent as an empty
             // string.
-            string sqlStr3 = "SELECT name FROM master.dbo.sysdatabases WHERE name = @name";
-            SqlCommand chk_db = new SqlCommand(sqlStr3, conn);
+            string sqlStr = "SELECT name FROM master.dbo.sysdatabases WHERE name = @name";
+            SqlCommand chk_db = new SqlCommand(sqlStr, conn);
             chk_db.Parameters.AddWithValue("@name", databaseName ?? string.Empty);
             chk_db.CommandTimeout = COMMAND_TIMEOUT;
             using (SqlDataReader dbChecks = chk_db.ExecuteReader())
@@ -709,15 +709,15 @@ namespace BRAVEBEX
             object groupFilters = cwwLib.CreateInstance("Obrefen.CWW.CWWLib.groupFilterUtil");
 
             // This sets the global connection
-            PropertyInfo piYourParam = groupFilters.GetType().GetProperty("GS");
+            PropertyInfo gsProperty = groupFilters.GetType().GetProperty("GS");
             // get this value from gs_globalSettings object
-            object myValu = piYourParam.GetValue(groupFilters, null);
+            object globalSettings = gsProperty.GetValue(groupFilters, null);
 
             // do a lookup in the object for its reference to the varible you need to set before calling the method.
-            PropertyInfo val1 = myValu.GetType().GetProperty("Dsn");
+            PropertyInfo dsnProperty = globalSettings.GetType().GetProperty("Dsn");
             string dsn = ConnectionStrings.CWW;
             // set the value of the connection string for the this object 
-            val1.SetValue(myValu, dsn, null);
+            dsnProperty.SetValue(globalSettings, dsn, null);
 
             // call the method
             MethodInfo method = groupFilters.GetType().GetMethod("UpdateGroupFilterExpressionTable", new Type[] { });

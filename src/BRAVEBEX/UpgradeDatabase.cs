@@ -104,9 +104,9 @@ namespace BRAVEBEX
 				// When encryption was enabled, it is switched off here while the connection
 				// strings are replaced. The static flag remembers this so UpgradeCWWDatabases
 				// turns it back on at the end. This only works if both run in the same process.
-				object oseurityState = hklm.GetValue("Encryption_Enabled");
+				object encryptionState = hklm.GetValue("Encryption_Enabled");
 
-				if( oseurityState != null && oseurityState.ToString().Equals("1"))
+				if( encryptionState != null && encryptionState.ToString().Equals("1"))
 				{
 					disabledEncryption = true;
 					hklm.SetValue("Encryption_Enabled", 0);
@@ -507,10 +507,10 @@ namespace BRAVEBEX
 								if(dbStrIndex >= 0)
 								{
 									RENTETIA.Log.Output("Execute SQL - CREATE DATABASE - Handle Special Case");
-									int strLoc2 = cmd.ToString().IndexOf("[",dbStrIndex+15);
-									int strLoc3 = cmd.ToString().IndexOf("]",dbStrIndex+15);
-									string strCommand = cmd.ToString().Substring(strLoc2+1,strLoc3-strLoc2-1);
-									string strCurCommand = strCommand;
+									int nameStart = cmd.ToString().IndexOf("[",dbStrIndex+15);
+									int nameEnd = cmd.ToString().IndexOf("]",dbStrIndex+15);
+									string strDBName = cmd.ToString().Substring(nameStart+1,nameEnd-nameStart-1);
+									string strCurDBName = strDBName;
 									string[] strSplit = cmd.ToString().Split(" ".ToCharArray(0,1),20);
 
 									string tExecCommand = cmd.ToString();
@@ -531,8 +531,8 @@ namespace BRAVEBEX
 
 											if(tstrCommand != tExecCommand)
 											{
-												cmd1.CommandText = "sp_renamedb '" + strCurCommand + "','" + strCommand + "'";
-												RENTETIA.Log.Output("Executeing sp_renamedb '" + strCurCommand + "','" + strCommand + "'");
+												cmd1.CommandText = "sp_renamedb '" + strCurDBName + "','" + strDBName + "'";
+												RENTETIA.Log.Output("Executeing sp_renamedb '" + strCurDBName + "','" + strDBName + "'");
 												cmd1.ExecuteNonQuery();
 											}
 											break;
@@ -545,18 +545,18 @@ namespace BRAVEBEX
 											if(err.Number == 5170)
 											{
 												RENTETIA.Log.Output("err.Number==5170");	
-												strCurCommand = strCommand + x.ToString();
-												tstrCommand = tExecCommand.Replace(strCommand,strCurCommand);
+												strCurDBName = strDBName + x.ToString();
+												tstrCommand = tExecCommand.Replace(strDBName,strCurDBName);
 											}
 											else if(err.Number == 1801 ) 
 											{//already exists 
 												RENTETIA.Log.Output("Logical Name Exists - err.Number==1801");
 
-												if(strCurCommand != strCommand)
+												if(strCurDBName != strDBName)
 												{
 													RENTETIA.Log.Output("Handle situation where next name exists");
-													strCurCommand = strCommand + x.ToString();
-													tstrCommand = tExecCommand.Replace(strCommand, strCurCommand);
+													strCurDBName = strDBName + x.ToString();
+													tstrCommand = tExecCommand.Replace(strDBName, strCurDBName);
 												}
 												else if(flgIgnoreError)
 												{
