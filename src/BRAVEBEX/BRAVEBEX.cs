@@ -235,7 +235,7 @@ namespace BRAVEBEX
 
                     if (localHostEntry != null && localHostEntry.AddressList.Length > 0)
                     {
-                        string localAddress = (localHostEntry.AddressList[0]).ToString();
+                        string localAddress = localHostEntry.AddressList[0].ToString();
 
                         if (ip.ToString() == localAddress)
                             return true;
@@ -620,10 +620,10 @@ namespace BRAVEBEX
                     if (proxyHost.Length > 0 || proxyHostHttps.Length > 0)
                     {
                         UpdateGS(conn, "gs_proxyServerHttp", proxyHost, "String");
-                        UpdateGS(conn, "gs_proxyPortHttp", proxyPort.ToString(), "String");
+                        UpdateGS(conn, "gs_proxyPortHttp", proxyPort, "String");
 
                         UpdateGS(conn, "gs_proxyServerHttps", proxyHostHttps, "String");
-                        UpdateGS(conn, "gs_proxyPortHttps", proxyPortHttps.ToString(), "String");
+                        UpdateGS(conn, "gs_proxyPortHttps", proxyPortHttps, "String");
 
                         UpdateGS(conn, "gs_proxyMode", proxyMode, "Int32");
 
@@ -793,8 +793,7 @@ namespace BRAVEBEX
 
                 if (tmp is string)
                 {
-                    string ver = (string)tmp;
-                    ret = new Version(ver);
+                    ret = new Version((string)tmp);
 
                     return ret;
                 }

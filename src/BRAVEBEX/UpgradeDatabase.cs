@@ -83,8 +83,6 @@ namespace BRAVEBEX
 		public static void CreateDSNRegistryKey(string connString, string connStringDiscovery)
 		{   
 			RegistryKey hklm = Microsoft.Win32.Registry.LocalMachine;   
-			string tstr = "";
-			bool isnewKey = false;
 			try
 			{
 				hklm = hklm.OpenSubKey("Software", true);  
@@ -189,7 +187,6 @@ namespace BRAVEBEX
 		public int CheckExistingAccount(string server, string username, string password, string AppAccount, string AppPW , out string error)
 		{
 			error = "";
-			int retVal = -1;
 			SqlConnection sqlConn = new SqlConnection();
 			sqlConn.ConnectionString = "server=" + server + ";user id=" + username + ";password=" + password + 
 				";database=" + "master" + ";Pooling='false'";
@@ -332,8 +329,7 @@ namespace BRAVEBEX
 		/// </summary>
 		public static int GetVersion(string version)
 		{
-			string strVersion = version;
-			string[] Ver = strVersion.Split(new Char[]{'.'});
+			string[] Ver = version.Split(new Char[]{'.'});
 			int val = Ver[1].Length;
 			for(;val < 2;val++) Ver[1] = "0" + Ver[1];
 			val = Ver[2].Length;
@@ -356,9 +352,7 @@ namespace BRAVEBEX
 			int dbScriptVersion = -1;
 			int dbScriptTargetVersion = 0;
 			int appSettingVersion = 0;
-			string SettingVersion = "";
 			string strDBScriptVersion = "";
-			int ix = 0;
 			RENTETIA.Log.Output("ExecuteSqlScript open db script" + sqlScript);
 			// Scripts are read as Windows-1252, so non-ASCII characters must be saved in that code
 			// page.
@@ -428,34 +422,34 @@ namespace BRAVEBEX
 					// Marker lines are matched on the trimmed text and consumed, never added to a
 					// batch. A --DBVersion= line sets the version that every following statement
 					// belongs to, until the next marker.
-					if(line.Trim().ToString().StartsWith("--DBVersion="))
+					if(line.Trim().StartsWith("--DBVersion="))
 					{
                         //We want db version to be obtained from DB Upgrade File Settings instead of file name
-                        strDBScriptVersion = line.Trim().ToString().Replace("--DBVersion=", "");
+                        strDBScriptVersion = line.Trim().Replace("--DBVersion=", "");
                         dbScriptTargetVersion = GetVersion(strDBScriptVersion);
 						RENTETIA.Log.ResetQueue();
 						RENTETIA.Log.Output("Setting dbScriptVersion=" + dbScriptTargetVersion.ToString());
 					}
-					else if(line.Trim().ToString().StartsWith("--<REP FROM=\""))
+					else if(line.Trim().StartsWith("--<REP FROM=\""))
 					{
-						repStr = line.Trim().ToString().Replace ("--<REP FROM=\"","");
+						repStr = line.Trim().Replace ("--<REP FROM=\"","");
 						repStr = repStr.Replace("\">","");
 						flgRepStr = true;
 						RENTETIA.Log.Output("Setting flgRepStr=true and repStr=" + repStr);
 					}
-					else if(line.Trim().ToString().StartsWith("--</REP"))
+					else if(line.Trim().StartsWith("--</REP"))
 					{
 						RENTETIA.Log.Output("Setting flgRepStr=false");
 						flgRepStr = false;
 					}
-					else if(line.Trim().ToString().StartsWith("--<TRAPERROR MODE=\""))
+					else if(line.Trim().StartsWith("--<TRAPERROR MODE=\""))
 					{
-						errMode = line.Trim().ToString().Replace ("--<TRAPERROR MODE=\"","");
+						errMode = line.Trim().Replace ("--<TRAPERROR MODE=\"","");
 						errMode = errMode.Replace("\">","");
 						flgIgnoreError = true;
 						RENTETIA.Log.Output("Setting flgIgnoreError=true and errMode=" + errMode);
 					}
-					else if(line.Trim().ToString().StartsWith("--</TRAPERROR>"))
+					else if(line.Trim().StartsWith("--</TRAPERROR>"))
 					{
 						RENTETIA.Log.Output("Setting flgIgnoreError=false");
 						flgIgnoreError = false;
@@ -491,7 +485,7 @@ namespace BRAVEBEX
 						// A batch runs only on a line that is exactly GO, ignoring case and
 						// surrounding spaces. A trailing batch with no closing GO is never
 						// executed.
-						if (line.ToUpper().Trim().ToString() == "GO")
+						if (line.ToUpper().Trim() == "GO")
 						{
 							if(cmd.Length == 0 || cmd.ToString().Trim().Length == 0) continue; //no more commands here
 							RENTETIA.Log.Output("Execute SQL");
@@ -511,7 +505,6 @@ namespace BRAVEBEX
 									int nameEnd = cmd.ToString().IndexOf("]",dbStrIndex+15);
 									string strDBName = cmd.ToString().Substring(nameStart+1,nameEnd-nameStart-1);
 									string strCurDBName = strDBName;
-									string[] strSplit = cmd.ToString().Split(" ".ToCharArray(0,1),20);
 
 									string tExecCommand = cmd.ToString();
 									string tstrCommand = tExecCommand; 
@@ -627,7 +620,7 @@ namespace BRAVEBEX
 						}
 						else
 						{
-							cmd.Append(line.ToString());
+							cmd.Append(line);
 							cmd.Append('\n');
 						}
 					}

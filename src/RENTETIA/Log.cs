@@ -40,7 +40,7 @@ namespace RENTETIA
 			{
 				// When the command line contains devenv.exe, for example under the Windows Forms
 				// designer, logging stays off and no file is opened.
-				if (Environment.CommandLine.ToString().IndexOf("devenv.exe") > 0)
+				if (Environment.CommandLine.IndexOf("devenv.exe") > 0)
 				{
 					LogEnabled = false;
 					return;
@@ -130,13 +130,13 @@ namespace RENTETIA
 				SWLogFile.WriteLine("Assembly.FullName = "+Assembly.GetExecutingAssembly().FullName+"<BR>");
 				SWLogFile.WriteLine("Assembly.FullName = "+Assembly.GetExecutingAssembly().Location+"<BR>");
 				SWLogFile.WriteLine("OSVersion: "+ Environment.OSVersion.Version.ToString()+"<BR>");
-				SWLogFile.WriteLine("CommandLine: "+Environment.CommandLine.ToString()+"<BR>");
-				SWLogFile.WriteLine("CurrentDirectory: "+Environment.CurrentDirectory.ToString()+"<BR>");
+				SWLogFile.WriteLine("CommandLine: "+Environment.CommandLine+"<BR>");
+				SWLogFile.WriteLine("CurrentDirectory: "+Environment.CurrentDirectory+"<BR>");
 				SWLogFile.WriteLine(".net Version: "+Environment.Version.ToString()+"<BR>");
 				SWLogFile.WriteLine("Stack Trace<BR>");
 				// The stack trace is turned into HTML line breaks so it renders as separate lines
 				// in the log.
-				SWLogFile.WriteLine(Environment.StackTrace.ToString().Replace(Environment.NewLine,"<BR>"));
+				SWLogFile.WriteLine(Environment.StackTrace.Replace(Environment.NewLine,"<BR>"));
 				SWLogFile.WriteLine("End Of Stack Trace+<BR>");
 				SWLogFile.WriteLine("<BR>");
 				SWLogFile.WriteLine("<BR><BR><BR></H4><span class=\"baselog\">");
@@ -311,13 +311,13 @@ namespace RENTETIA
 
 				try
 				{
-					functioncall = stackFrame.GetMethod().DeclaringType.Name + "." + stackFrame.GetMethod().Name.ToString();
+					functioncall = stackFrame.GetMethod().DeclaringType.Name + "." + stackFrame.GetMethod().Name;
 				}
 				catch
 				{
 					try
 					{
-						functioncall = stackFrame.GetMethod().Name.ToString();
+						functioncall = stackFrame.GetMethod().Name;
 					}
 					catch
 					{

@@ -51,11 +51,9 @@ namespace RENTETIA
 
             public static ProcessParams.IDBCreateNT ReadAndCreate(string pvRegPath, string pvRegValueName)
             {
-                // Get a temporary object
-                ProcessParams.IDBCreateNT tmpObj = new ProcessParams.IDBCreateNT();
                 // Reading consumes the value, because ReadString deletes it after reading. A
                 // second read of the same name gets nothing.
-                return (ProcessParams.IDBCreateNT)ProcessParams.ReadParams(pvRegPath, tmpObj.GetType(), pvRegValueName);
+                return (ProcessParams.IDBCreateNT)ProcessParams.ReadParams(pvRegPath, typeof(ProcessParams.IDBCreateNT), pvRegValueName);
             }
         }
 
@@ -67,9 +65,7 @@ namespace RENTETIA
 
             public static ProcessParams.IDBVersionDetectNT ReadAndCreate(string pvRegPath, string pvRegValueName)
             {
-                // Get a temporary object
-                ProcessParams.IDBVersionDetectNT tmpObj = new ProcessParams.IDBVersionDetectNT();
-                return (ProcessParams.IDBVersionDetectNT)ProcessParams.ReadParams(pvRegPath, tmpObj.GetType(), pvRegValueName);
+                return (ProcessParams.IDBVersionDetectNT)ProcessParams.ReadParams(pvRegPath, typeof(ProcessParams.IDBVersionDetectNT), pvRegValueName);
             }
         }
         #endregion
