@@ -873,8 +873,8 @@ namespace BRAVEBEX
             baseString = baseString + ";Connection Timeout=" + ConnectionTimeout.ToString();
             if (!enablePooling)
                 baseString += ";Pooling='false';";
-            cww = baseString + ";database=TalriraDBCWW";
-            discovery = baseString + ";database=TalriraDBDiscovery";
+            cww = baseString + ";database=" + Database.cwwDatabase;
+            discovery = baseString + ";database=" + Database.discoveryDatabase;
             master = baseString + ";database=master";
             // This string is built separately and has no timeout or pooling settings. It serves as
             // the second attempt in AttachDetachedDatabase.

@@ -42,18 +42,18 @@ namespace BRAVEBEX
 			CallCWWLibPreUpgrade(installPath, langID);
 
 			//upgrade discover
-			if(ExecuteSqlScript(packagesPath + UpgradeDatabase.discDeltaScript + ".sql", "TalriraDBDiscovery", version) == false)  return false;
+			if(ExecuteSqlScript(packagesPath + UpgradeDatabase.discDeltaScript + ".sql", Database.discoveryDatabase, version) == false)  return false;
 			
 			//upgrade cww
-			if(ExecuteSqlScript(packagesPath + UpgradeDatabase.cwwDeltaScript + ".sql", "TalriraDBCWW", version) == false)  return false;
+			if(ExecuteSqlScript(packagesPath + UpgradeDatabase.cwwDeltaScript + ".sql", Database.cwwDatabase, version) == false)  return false;
 
 			//remove and reinstall the language strings
 			UpgradeDatabase.DeleteLanguageStrings();
 
 			// "99.99.99" is passed as the ceiling so that every versioned section of the language
 			// and stored procedure scripts passes the application-version cutoff.
-			if(ExecuteSqlScript(packagesPath + UpgradeDatabase.langScript + ".sql", "TalriraDBCWW", "99.99.99") == false)  return false;
-			if(ExecuteSqlScript(packagesPath + UpgradeDatabase.storedProcScript + ".sql", "TalriraDBCWW", "99.99.99") == false)  return false;
+			if(ExecuteSqlScript(packagesPath + UpgradeDatabase.langScript + ".sql", Database.cwwDatabase, "99.99.99") == false)  return false;
+			if(ExecuteSqlScript(packagesPath + UpgradeDatabase.storedProcScript + ".sql", Database.cwwDatabase, "99.99.99") == false)  return false;
 
 			// The connection strings are reloaded before PostUpgrade so the hook sees the current
 			// settings.
